@@ -1,5 +1,6 @@
 using BepInEx;
 using BepInEx.Configuration;
+using HarmonyLib;
 using StolenRealmModAPI;
 using UnityEngine;
 
@@ -88,6 +89,9 @@ namespace FreeCamera
 
             LogDrags = Config.Bind("Debug", "LogDrags", false,
                 "Write one line per right-drag to LogOutput.log (game state, mouse input, tilt applied). For troubleshooting.");
+
+            // The camera patches read the settings above, so they are applied only now.
+            new Harmony(PluginGuid).PatchAll(typeof(Plugin).Assembly);
 
             ModLog.LogInfo($"Free Camera v{PluginVersion} loaded.");
         }
