@@ -24,7 +24,7 @@ namespace FreeCamera
             }
             catch (Exception e)
             {
-                FreeCam.LogOnce(e);
+                Plugin.LogOnce(e);
             }
         }
     }
@@ -88,7 +88,6 @@ namespace FreeCamera
         internal static float PitchStep;            // by how much
         private static float _lastMouseY;
         private static bool _mouseAxisWorks = true;
-        private static string _lastError;
 
         /// <summary>
         /// Degrees per axis unit when the game reports no drag speed and the raw mouse axis is used
@@ -332,16 +331,6 @@ namespace FreeCamera
                 }
             }
             return fromPos;
-        }
-
-        internal static void LogOnce(Exception e)
-        {
-            string text = e.ToString();
-            // Only repeats of the same text in a row are suppressed; two alternating errors both
-            // keep being logged.
-            if (text == _lastError) return;
-            _lastError = text;
-            Plugin.ModLog.LogError(text);
         }
 
         /// <summary>The game's camera values, captured before we change them.</summary>

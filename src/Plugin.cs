@@ -1,3 +1,4 @@
+using System;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -37,6 +38,8 @@ namespace FreeCamera
         internal static ConfigEntry<float> Distance;
 
         internal static ConfigEntry<bool> LogDrags;
+
+        private static string _lastError;
 
         /// <summary>
         /// All settings are bound here; the static entries are read every frame by FreeCam, so they
@@ -94,6 +97,19 @@ namespace FreeCamera
             new Harmony(PluginGuid).PatchAll(typeof(Plugin).Assembly);
 
             ModLog.LogInfo($"Free Camera v{PluginVersion} loaded.");
+        }
+
+        /// <summary>
+        /// Kept here, not in FreeCam, so it still works when FreeCam's field lookups fail as it loads.
+        /// </summary>
+        internal static void LogOnce(Exception e)
+        {
+            string text = e.ToString();
+            // Only repeats of the same text in a row are suppressed; two alternating errors both
+            // keep being logged.
+            if (text == _lastError) return;
+            _lastError = text;
+            ModLog.LogError(text);
         }
     }
 }

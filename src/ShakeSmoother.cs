@@ -30,7 +30,7 @@ namespace FreeCamera
             }
             catch (Exception e)
             {
-                FreeCam.LogOnce(e);
+                Plugin.LogOnce(e);
             }
         }
 
