@@ -175,15 +175,14 @@ namespace FreeCamera
             // Orbit the game's camera offsets around the focus point to the new pitch, and remember where the
             // current mode's offset was at the previous pitch so the transform can be moved by the difference.
             Vector3 offset = ortho ? state.OffsetOrtho : state.OffsetPers;
-            Vector3 rotEuler = ortho ? state.RotOrtho : state.RotPers;
             // The offset at the previous shown pitch, used to find how far the transform has to
             // move this frame.
-            Vector3 newOffset = Orbit(offset, rotEuler, rotEuler.x + prev, distScale);
+            Vector3 prevOffset = Orbit(offset, baseRot, baseRot.x + prev, distScale);
             // Both modes are orbited every frame so that switching projection shows the same tilt
             // at once.
             OffsetPers(cc) = Orbit(state.OffsetPers, state.RotPers, state.RotPers.x + _shownDelta, distScale);
             OffsetOrtho(cc) = Orbit(state.OffsetOrtho, state.RotOrtho, state.RotOrtho.x + _shownDelta, distScale);
-            GoalRotVert(cc) = new Vector3(pitch, rotEuler.y, rotEuler.z);
+            GoalRotVert(cc) = new Vector3(pitch, baseRot.y, baseRot.z);
 
             // Carry the transform along with the tilt step so the view follows right away.
             float tiltStep = _shownDelta - prev;
@@ -193,7 +192,7 @@ namespace FreeCamera
             {
                 Transform camT = cam.transform;
                 Vector3 newLocalPos = ortho ? OffsetOrtho(cc) : OffsetPers(cc);
-                camT.localPosition = camT.localPosition + (newLocalPos - newOffset);
+                camT.localPosition = camT.localPosition + (newLocalPos - prevOffset);
                 // Post-multiplied so the pitch turns about the camera's local X axis and its yaw
                 // is kept.
                 camT.localRotation = camT.localRotation * Quaternion.Euler(tiltStep, 0f, 0f);
@@ -224,8 +223,7 @@ namespace FreeCamera
             // Right-dragging tilts; left/right turning is left to the game.
             if (Plugin.MouseTilt.Value && dragging)
             {
-                Vector3 spd = Speed(cc);
-                float gameDy = spd.y;
+                float gameDy = Speed(cc).y;
                 // Use the game's own drag value when it has one, otherwise the raw mouse movement.
                 float dy = gameDy != 0f ? gameDy * RotationSpeed(cc) : legacyDy * LegacyDegreesPerUnit;
                 // By default the sign is negative, so moving the mouse up lowers the pitch toward
@@ -265,9 +263,9 @@ namespace FreeCamera
             if (Plugin.LogDrags.Value)
             {
                 GUIManager gui = GUIManager.instance;
-                string gui_state = gui != null ? gui.CurrentGuiState.ToString() : "?";
+                string guiState = gui != null ? gui.CurrentGuiState.ToString() : "?";
                 Plugin.ModLog.LogInfo(
-                    $"Drag in {gui_state}: {_dragFrames} frames, game mouseY {_sumGameDy:0.##}, " +
+                    $"Drag in {guiState}: {_dragFrames} frames, game mouseY {_sumGameDy:0.##}, " +
                     $"legacy mouseY {_sumLegacyDy:0.##}, tilt {_sumTilt:+0.#;-0.#;0}°, " +
                     $"now {_pitchDelta:+0.#;-0.#;0}° from default.");
             }
